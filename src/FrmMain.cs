@@ -309,10 +309,15 @@ namespace Wallboard.Service.Controller
 
         private void contextMenuAbout_Click(object sender, EventArgs e)
         {
+            MessageBox.Show(String.Format("{0}\nVersion {1}", Application.ProductName, Application.ProductVersion), "About Wallboard",
+                            MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         private void contextMenuExit_Click(object sender, EventArgs e)
         {
+            // Mono's Application.Exit closes forms without raising FormClosed, so the form is
+            // closed first to remove the tray icon.
+            this.Close();
             Application.Exit();
         }
 
