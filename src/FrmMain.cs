@@ -261,8 +261,9 @@ namespace Wallboard.Service.Controller
                     contextMenuStart.Enabled = false;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -287,8 +288,9 @@ namespace Wallboard.Service.Controller
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
@@ -297,13 +299,15 @@ namespace Wallboard.Service.Controller
             try
             {
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
-                // A bare file name is resolved against the current working directory and the PATH,
-                // not this executable's folder.
-                process.StartInfo.FileName = "Wallboard.Admin.exe";
+                // The admin program is looked for in this executable's folder first, then by bare file
+                // name in the current working directory and the PATH.
+                string adminPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Wallboard.Admin.exe");
+                process.StartInfo.FileName = System.IO.File.Exists(adminPath) ? adminPath : "Wallboard.Admin.exe";
                 process.Start();
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

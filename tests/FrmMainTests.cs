@@ -113,8 +113,9 @@ namespace Wallboard.Service.Controller.Tests
         [Fact]
         public void LaunchAdminStartsTheAdminProgram()
         {
-            // The program runs from its own folder, where the build puts Wallboard.Admin.exe.
-            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            // Started at logon, the program runs from another folder than its own, where the build
+            // puts Wallboard.Admin.exe.
+            Environment.CurrentDirectory = Path.GetTempPath();
             WithForm("Running", form =>
             {
                 Click(form, "contextMenuAdmin");
